@@ -25,7 +25,7 @@ namespace ConsoleApplication2 {
     /// before the file itself. Recursion holds the current include chain by file title.
     /// </summary>
     static List<string> ProcessFile(string filename) {
-      string filetitle = filename.Substring(filename.LastIndexOf("\\") + 1);
+      string filetitle = filename.Substring(filename.LastIndexOf(Path.DirectorySeparatorChar) + 1);
       // A file that closed a cycle is banned, so it yields nothing on every later visit.
       if (Ban.Contains(filetitle)) return new List<string>();
       Recursion.Add(filetitle);
@@ -64,7 +64,7 @@ namespace ConsoleApplication2 {
             }
             // Includes are resolved only against the input folder root. Subfolder paths are joined
             // as written.
-            if (File.Exists(InputFolderName.TrimEnd('\\') + "\\" + student)) {
+            if (File.Exists(InputFolderName.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar + student)) {
               // The included file is already on the chain above us, so following it would loop
               // forever.
               if (Recursion.Contains(student)) {
@@ -91,7 +91,7 @@ namespace ConsoleApplication2 {
               // it. Its lines were already emitted the first time.
               if (!Includes.Contains(student)) {
                 Includes.Add(student);
-                List<string> lines2 = ProcessFile(InputFolderName.TrimEnd('\\') + "\\" + student);
+                List<string> lines2 = ProcessFile(InputFolderName.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar + student);
                 foreach (var subline in lines2) {
                   // Only lines already committed by Main are filtered here. Duplicates within this
                   // walk are left for Main to drop.
@@ -166,7 +166,7 @@ namespace ConsoleApplication2 {
         return;
       }
       foreach (var file in Directory.EnumerateFiles(InputFolderName, FileFilter)) {
-        string include = file.Substring(file.LastIndexOf("\\") + 1);
+        string include = file.Substring(file.LastIndexOf(Path.DirectorySeparatorChar) + 1);
         // A file already pulled in as a header dependency of an earlier root is not listed again
         // as a root.
         if (!Includes.Contains(include)) {
