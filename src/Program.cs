@@ -44,7 +44,7 @@ namespace ConsoleApplication2 {
         if (line.Contains("#include")) {
           // Takes only the text after the directive. A trailing comment after the closing quote
           // makes the EndsWith test fail, so that include is skipped.
-          string include = line.Substring("#include".Length).TrimStart(' ', '\t');
+          string include = line.TrimStart(' ', '\t').Substring("#include".Length).TrimStart(' ', '\t');
           if (include.StartsWith("\"") && include.EndsWith("\"")) {
             string student = include.Trim('"');
             if (DoReferences) {

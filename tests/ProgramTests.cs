@@ -60,6 +60,9 @@ namespace ConsoleApplication2.Tests {
         "",
         "#include \"main.c\""
       }, Output()[..7]);
+      Write("ind.c", "#ifdef X", "\t#include \"b.h\"", "#endif");
+      Run("in", "ind.c", "out.txt", "-q");
+      Assert.Equal(new[] { "// #include <string.h>", "#include \"b.h\"", "", "#include \"ind.c\"" }, Output());
     }
 
     [Fact]
