@@ -1,4 +1,3 @@
-using ConsoleApplication2;
 using System;
 using System.Collections.Generic;
 using System.IO;
