@@ -45,41 +45,41 @@ namespace ConsoleApplication2 {
           // makes the EndsWith test fail, so that include is skipped.
           string include = line.TrimStart(' ', '\t').Substring("#include".Length).TrimStart(' ', '\t');
           if (include.StartsWith("\"") && include.EndsWith("\"")) {
-            string student = include.Trim('"');
+            string header = include.Trim('"');
             if (DoReferences) {
               bool found = false;
               foreach (var reference in References) {
-                if (reference.Include == student && reference.Reference == filetitle) {
+                if (reference.Include == header && reference.Reference == filetitle) {
                   found = true;
                   break;
                 }
               }
               if (!found) {
                 DoubleString item = new DoubleString();
-                item.Include = student;
+                item.Include = header;
                 item.Reference = filetitle;
                 References.Add(item);
               }
             }
             // Includes are resolved only against the input folder root. Subfolder paths are joined
             // as written.
-            if (File.Exists(InputFolderName.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar + student)) {
+            if (File.Exists(InputFolderName.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar + header)) {
               // The included file is already on the chain above us, so following it would loop
               // forever.
-              if (Recursion.Contains(student)) {
+              if (Recursion.Contains(header)) {
                 Circular.Add("// circular reference detected:");
                 int space = 0;
-                foreach (string include2 in Recursion) {
-                  if (include2 == student) {
+                foreach (string title in Recursion) {
+                  if (title == header) {
                     // The indent grows by one per level. The entry equal to the included file is
                     // marked as where the cycle closes.
-                    Circular.Add("// !  " + new string(' ', space++) + include2);
+                    Circular.Add("// !  " + new string(' ', space++) + title);
                   }
                   else {
-                    Circular.Add("//    " + new string(' ', space++) + include2);
+                    Circular.Add("//    " + new string(' ', space++) + title);
                   }
                 }
-                Circular.Add("// ! " + new string(' ', space++) + "-> " + student);
+                Circular.Add("// ! " + new string(' ', space++) + "-> " + header);
                 // The current file is banned and popped here, and its lines so far are discarded.
                 // This early return pops for the normal exit at the end.
                 Ban.Add(Recursion[Recursion.Count - 1]);
@@ -88,10 +88,10 @@ namespace ConsoleApplication2 {
               }
               // Each header is expanded only once per run, so a second includer gets no lines for
               // it. Its lines were already emitted the first time.
-              if (!Includes.Contains(student)) {
-                Includes.Add(student);
-                List<string> lines2 = ProcessFile(InputFolderName.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar + student);
-                foreach (var subline in lines2) {
+              if (!Includes.Contains(header)) {
+                Includes.Add(header);
+                List<string> headerLines = ProcessFile(InputFolderName.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar + header);
+                foreach (var subline in headerLines) {
                   // Only lines already committed by Main are filtered here. Duplicates within this
                   // walk are left for Main to drop.
                   if (!IncludeLines.Contains(subline)) {
@@ -101,9 +101,9 @@ namespace ConsoleApplication2 {
               }
             }
             else {
-              string missing2 = "// not found: \"" + student + "\" (referenced in '" + filetitle + "', line " + (i + 1) + ")";
-              if (!Missing.Contains(missing2)) {
-                Missing.Add(missing2);
+              string missing = "// not found: \"" + header + "\" (referenced in '" + filetitle + "', line " + (i + 1) + ")";
+              if (!Missing.Contains(missing)) {
+                Missing.Add(missing);
               }
             }
           }
